@@ -158,7 +158,7 @@ namespace BelleLin.Tests
             message["id"] = ++nextId;
             Post(Support.Json.Serialize(message));
             Dictionary<string, object> reply;
-            Assert.True(replies.TryTake(out reply, TimeSpan.FromSeconds(90)), "no reply to " + message["op"]);
+            Assert.True(replies.TryTake(out reply, TimeSpan.FromSeconds(30)), "no reply to " + message["op"]);
             Assert.Equal(nextId, reply["id"]);
             return reply;
         }
