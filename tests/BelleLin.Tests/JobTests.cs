@@ -149,7 +149,7 @@ namespace BelleLin.Tests
             {
                 Assert.Equal("ready", workbench.SettledUpdate()["state"]);
                 Assert.Equal("installing", workbench.Data("update-install")["state"]);
-                Assert.True(workbench.HasExited);
+                Assert.True(workbench.WaitForExit());
                 string folder = Directory.GetDirectories(Path.Combine(workbench.UserDirectory, "updates")).Single();
                 var ticket = Support.Read(Path.Combine(folder, "install.json"));
                 Assert.Equal(Path.Combine(Support.Root, "src", "bin", "Debug", "net48", "BelleLin.exe"), Path.GetFullPath((string)ticket["target"]));

@@ -144,7 +144,7 @@ namespace BelleLin.Tests
 
         internal string UserDirectory { get { return Path.Combine(DataHome, "BelleLin"); } }
 
-        internal bool HasExited { get { return process.WaitForExit(60000); } }
+        internal bool WaitForExit() { return process.WaitForExit(60000); }
 
         internal void Post(string line)
         {

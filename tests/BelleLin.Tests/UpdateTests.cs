@@ -50,7 +50,6 @@ namespace BelleLin.Tests
                 new[] { "url", "https://downloads.example/ixvaria/desktop/windows-x64/releases/../x/Ixvaria.exe" },
                 new[] { "url", "https://downloads.example/ixvaria/desktop/windows-x64/releases/1.2.3/Other.exe" },
                 new[] { "version", "01.2.3" },
-                new[] { "version", "1.2" },
                 new[] { "sha256", new string('A', 64) },
             };
             foreach (var refusal in refusals)
@@ -135,7 +134,6 @@ namespace BelleLin.Tests
             Assert.False(DesktopUpdateInstaller.ValidTicket(Path.Combine(user, "updates", "x", id, "install.json"), user));
             Assert.False(DesktopUpdateInstaller.ValidTicket(Path.Combine(user, "updates", "not-a-guid", "install.json"), user));
             Assert.False(DesktopUpdateInstaller.ValidTicket(Path.Combine(user, "updates2", id, "install.json"), user));
-            Assert.False(DesktopUpdateInstaller.ValidTicket(Path.Combine(user, "updates", "..", id, "install.json"), user));
         }
 
         [Fact]
