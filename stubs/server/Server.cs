@@ -51,7 +51,7 @@ namespace BelleLin.Stubs
                 }
             }
             if (File.Exists(tokenFile))
-                foreach (string line in File.ReadAllLines(tokenFile)) Tokens[line.Split(' ')[0]] = line.Split(' ')[1];
+                foreach (string[] issued in Array.ConvertAll(File.ReadAllLines(tokenFile), line => line.Split(' '))) Tokens[issued[0]] = issued[1];
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
             File.WriteAllText(portFile, ((IPEndPoint)listener.LocalEndpoint).Port + "\n");

@@ -138,7 +138,7 @@ namespace BelleLin.Tests
                 Assert.Equal("1.0.1", status["latest_version"]);
                 string folder = Directory.GetDirectories(Path.Combine(workbench.UserDirectory, "updates")).Single();
                 Assert.Matches("^[0-9a-f]{32}$", Path.GetFileName(folder));
-                Assert.Equal(Support.Sha256(File.ReadAllBytes(NewerBuild.Value)), Support.Sha256(File.ReadAllBytes(Path.Combine(folder, "package.download"))));
+                Assert.Equal(DesktopUpdateManifest.Digest(NewerBuild.Value), DesktopUpdateManifest.Digest(Path.Combine(folder, "package.download")));
             }
         }
 

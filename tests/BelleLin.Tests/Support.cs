@@ -31,20 +31,14 @@ namespace BelleLin.Tests
             return folder;
         }
 
-        internal static string Sha256(byte[] data)
-        {
-            using (SHA256 sha = SHA256.Create()) return BitConverter.ToString(sha.ComputeHash(data)).Replace("-", "").ToLowerInvariant();
-        }
-
         /// <summary>The payload of a valid manifest for the package file, as the update service signs it.</summary>
         internal static Dictionary<string, object> Payload(string package, string version)
         {
-            byte[] data = File.ReadAllBytes(package);
             return new Dictionary<string, object>
             {
                 { "format", 1 }, { "app", "bellelin" }, { "platform", "windows-x64" }, { "version", version },
                 { "url", "https://downloads.example/ixvaria/desktop/windows-x64/releases/" + version + "/Ixvaria.exe" },
-                { "sha256", Sha256(data) }, { "size", data.Length }, { "notes", "说明" }
+                { "sha256", DesktopUpdateManifest.Digest(package) }, { "size", new FileInfo(package).Length }, { "notes", "说明" }
             };
         }
 
@@ -65,16 +59,23 @@ namespace BelleLin.Tests
             return Envelope(Encoding.UTF8.GetBytes(Json.Serialize(payload)));
         }
 
+        /// <summary>A downloaded update as DesktopUpdater leaves it: the signed manifest of Exe and the package.</summary>
+        internal static string Cached(string root, string name, string version)
+        {
+            string folder = Path.Combine(root, name);
+            Directory.CreateDirectory(folder);
+            File.WriteAllBytes(Path.Combine(folder, "manifest.json"), Envelope(Payload(Exe, version)));
+            File.Copy(Exe, Path.Combine(folder, "package.download"));
+            return folder;
+        }
+
         /// <summary>
-        /// An update folder under userDirectory/updates as DesktopUpdater.Install leaves it: the
-        /// signed manifest of Exe, the package and the ticket install.json for target.
+        /// An update folder under userDirectory/updates as DesktopUpdater.Install leaves it: a
+        /// downloaded 1.0.0 update and the ticket install.json for target.
         /// </summary>
         internal static string Ticket(string userDirectory, string target)
         {
-            string folder = Path.Combine(userDirectory, "updates", Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(folder);
-            File.WriteAllBytes(Path.Combine(folder, "manifest.json"), Envelope(Payload(Exe, "1.0.0")));
-            File.Copy(Exe, Path.Combine(folder, "package.download"));
+            string folder = Cached(Path.Combine(userDirectory, "updates"), Guid.NewGuid().ToString("N"), "1.0.0");
             string ticket = Path.Combine(folder, "install.json");
             File.WriteAllText(ticket, Json.Serialize(new { target = target, old_sha256 = "", parent_id = 0, parent_start = 0, nonce = "n" + Guid.NewGuid().ToString("N") }));
             return ticket;
@@ -152,22 +153,16 @@ namespace BelleLin.Tests
             process.StandardInput.Flush();
         }
 
-        /// <summary>Posts the message with a new id and returns the reply to it.</summary>
-        internal Dictionary<string, object> Send(Dictionary<string, object> message)
+        /// <summary>Posts the message op with the fields and a new id, and returns the reply to it.</summary>
+        internal Dictionary<string, object> Send(string op, params object[] fields)
         {
-            message["id"] = ++nextId;
+            var message = new Dictionary<string, object> { { "op", op }, { "id", ++nextId } };
+            for (int i = 0; i < fields.Length; i += 2) message[(string)fields[i]] = fields[i + 1];
             Post(Support.Json.Serialize(message));
             Dictionary<string, object> reply;
             Assert.True(replies.TryTake(out reply, TimeSpan.FromSeconds(30)), "no reply to " + message["op"]);
             Assert.Equal(nextId, reply["id"]);
             return reply;
-        }
-
-        internal Dictionary<string, object> Send(string op, params object[] fields)
-        {
-            var message = new Dictionary<string, object> { { "op", op } };
-            for (int i = 0; i < fields.Length; i += 2) message[(string)fields[i]] = fields[i + 1];
-            return Send(message);
         }
 
         internal Dictionary<string, object> Data(string op, params object[] fields)

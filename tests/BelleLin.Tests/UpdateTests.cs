@@ -73,24 +73,15 @@ namespace BelleLin.Tests
             Invalid("更新文件校验失败，请重新下载", () => manifest.VerifyFile(copy));
         }
 
-        static string Cached(string root, string name, string version)
-        {
-            string folder = Path.Combine(root, name);
-            Directory.CreateDirectory(folder);
-            File.WriteAllBytes(Path.Combine(folder, "manifest.json"), Support.Envelope(Support.Payload(Support.Exe, version)));
-            File.Copy(Support.Exe, Path.Combine(folder, "package.download"));
-            return folder;
-        }
-
         [Fact]
         public void CacheFindsOnlyAVerifiedNewerPackageInAnOwnedFolder()
         {
             string root = Support.TempFolder(), folder;
             DesktopUpdateManifest manifest;
-            string good = Cached(root, Guid.NewGuid().ToString("N"), "1.0.0");
-            File.WriteAllText(Path.Combine(Cached(root, Guid.NewGuid().ToString("N"), "1.0.0"), "install.json"), "{}");
-            Cached(root, "not-a-guid", "1.0.0");
-            File.AppendAllText(Path.Combine(Cached(root, Guid.NewGuid().ToString("N"), "1.0.0"), "package.download"), "x");
+            string good = Support.Cached(root, Guid.NewGuid().ToString("N"), "1.0.0");
+            File.WriteAllText(Path.Combine(Support.Cached(root, Guid.NewGuid().ToString("N"), "1.0.0"), "install.json"), "{}");
+            Support.Cached(root, "not-a-guid", "1.0.0");
+            File.AppendAllText(Path.Combine(Support.Cached(root, Guid.NewGuid().ToString("N"), "1.0.0"), "package.download"), "x");
 
             Assert.True(DesktopUpdateCache.Find(root, "0.9.0", DesktopUpdater.PublicKey, null, out folder, out manifest));
             Assert.Equal(good, folder);
