@@ -1,19 +1,10 @@
 using System;
 using System.Collections.Generic;
-using System.Collections.Concurrent;
 using System.Diagnostics;
-using System.Drawing;
 using System.IO;
-using System.IO.Compression;
-using System.Net.Sockets;
 using System.Reflection;
-using System.Runtime.InteropServices;
-using System.Security.Cryptography;
 using System.Threading;
 using System.Web.Script.Serialization;
-using System.Windows.Forms;
-using Microsoft.Web.WebView2.Core;
-using Microsoft.Web.WebView2.WinForms;
 
 namespace BelleLin
 {
@@ -39,7 +30,7 @@ namespace BelleLin
         }
         private static void Journal(string folder, string status, int pid, string message)
         {
-            File.WriteAllText(Path.Combine(folder, "result.json"), new JavaScriptSerializer().Serialize(new { status = status, pid = pid, message = message, time = System.DateTime.UtcNow.ToString("o") }));
+            File.WriteAllText(Path.Combine(folder, "result.json"), new JavaScriptSerializer().Serialize(new { status = status, pid = pid, message = message, time = DateTime.UtcNow.ToString("o") }));
         }
         internal static void MarkReady(string ticket, string userDirectory)
         {
