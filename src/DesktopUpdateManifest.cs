@@ -45,7 +45,7 @@ namespace BelleLin
                 uri.Scheme == Uri.UriSchemeHttps && uri.IsDefaultPort && uri.Host == Host &&
                 uri.UserInfo == "" && uri.Query == "" && uri.Fragment == "" &&
                 !value.Contains("%") && !value.Contains("..") &&
-                uri.AbsolutePath.StartsWith("/ixvaria/desktop/windows-x64/releases/", StringComparison.Ordinal) &&
+                uri.AbsolutePath.StartsWith(Prefix + "releases/", StringComparison.Ordinal) &&
                 uri.AbsolutePath.EndsWith("/Ixvaria.exe", StringComparison.Ordinal);
         }
 
