@@ -65,8 +65,7 @@ namespace BelleLin
                     string package = Path.Combine(folder, "package.download");
                     manifest.VerifyFile(package);
                     if (FileVersionInfo.GetVersionInfo(package).ProductVersion != manifest.Version) throw new InvalidDataException("更新版本不一致");
-                    string expected = (string)request["target"];
-                    target = Path.GetFullPath(expected);
+                    target = Path.GetFullPath((string)request["target"]);
                     // UNC paths, non-exe files, reparse points and anything under the Windows
                     // folder are rejected.
                     if (target.StartsWith("\\\\") || !target.EndsWith(".exe", StringComparison.OrdinalIgnoreCase) || !File.Exists(target) || (File.GetAttributes(target) & FileAttributes.ReparsePoint) != 0 || target.StartsWith(Environment.GetFolderPath(Environment.SpecialFolder.Windows) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)) throw new InvalidDataException("更新目标无效");

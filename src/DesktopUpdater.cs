@@ -199,9 +199,8 @@ namespace BelleLin
                     }
                 }
                 next.VerifyFile(target);
-                string version = FileVersionInfo.GetVersionInfo(target).ProductVersion;
                 // ProductVersion must equal the manifest version exactly as a string.
-                if (version != next.Version) throw new InvalidDataException("更新文件版本与清单不一致");
+                if (FileVersionInfo.GetVersionInfo(target).ProductVersion != next.Version) throw new InvalidDataException("更新文件版本与清单不一致");
                 lock (gate) state = "ready";
                 // Trim runs only after success and keeps the new folder.
                 DesktopUpdateCache.Trim(root, directory);

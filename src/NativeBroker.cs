@@ -58,8 +58,7 @@ namespace BelleLin {
     private void LoadSession() {
       try {
         if (!File.Exists(cachePath)) return;
-        var protectedData = File.ReadAllBytes(cachePath);
-        var data = ProtectedData.Unprotect(protectedData, Entropy, DataProtectionScope.CurrentUser);
+        var data = ProtectedData.Unprotect(File.ReadAllBytes(cachePath), Entropy, DataProtectionScope.CurrentUser);
         var json = Encoding.UTF8.GetString(data);
         Array.Clear(data, 0, data.Length);
         var value = Json.Deserialize<Dictionary<string, object>>(json);

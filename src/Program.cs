@@ -96,8 +96,7 @@ namespace BelleLin
             // Only the two managed WebView2 assemblies are served here. Returning null lets every
             // other lookup fail in the normal way.
             if (name != "Microsoft.Web.WebView2.Core" && name != "Microsoft.Web.WebView2.WinForms") return null;
-            byte[] bytes = Resource(name + ".dll");
-            return Assembly.Load(bytes);
+            return Assembly.Load(Resource(name + ".dll"));
         }
 
         static byte[] Resource(string name)
