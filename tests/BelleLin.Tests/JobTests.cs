@@ -26,8 +26,9 @@ namespace BelleLin.Tests
                 var reply = workbench.Send("client-ready");
                 Assert.True((bool)reply["ok"]);
                 Assert.Equal(true, ((Dictionary<string, object>)reply["data"])["ready"]);
-                Assert.Contains("\"妙文工作台 v1.0.0\"", Support.Windows());
-                Assert.Contains("\"https://app.ixvaria.local/index.html\"", Support.Windows());
+                string windows = Support.Windows();
+                Assert.Contains("\"妙文工作台 v1.0.0\"", windows);
+                Assert.Contains("\"https://app.ixvaria.local/index.html\"", windows);
                 string app = Directory.GetDirectories(Path.Combine(workbench.UserDirectory, "app")).Single();
                 Assert.Matches("^[0-9a-f]{16}$", Path.GetFileName(app));
                 foreach (string part in new[] { "Microsoft.Web.WebView2.Core.dll", "Microsoft.Web.WebView2.WinForms.dll", "WebView2Loader.dll" })
